@@ -1,12 +1,5 @@
 namespace BelviTix.Windows.Services;
 
-public enum EngineMode
-{
-    Auto,
-    Cloud,
-    Local,
-}
-
 /// <summary>
 /// Unlike EngineMode, there is no Auto, since it always names one concrete engine.
 /// </summary>

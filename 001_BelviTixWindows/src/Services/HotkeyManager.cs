@@ -19,7 +19,7 @@ internal sealed class HotkeyManager : NativeWindow, IDisposable
     public HotkeyManager()
     {
         // The handle must exist before registration because the hotkey is bound to this window.
-        CreateHandle(new CreateParams());
+        CreateHandle(new CreateParams { Caption = "" });
         // Registration fails if another program already holds the combination; the constructor
         // then throws.
         if (!RegisterHotKey(Handle, HotkeyId, ModControl | ModShift, VkD))

@@ -118,7 +118,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _config.SaveUiLanguage(lang.ToCode());
         // The code is saved first so the chosen language survives a restart; the Changed event
         // then rebuilds the menu and status text.
-        AppLanguageStore.Shared.SetLanguage(lang, reload: false);
+        AppLanguageStore.Shared.SetLanguage(lang, persist: false);
     }
 
     private void SetEngineMode(string mode)
