@@ -64,8 +64,8 @@ public static class AppLanguageExtensions
     }
 
     /// <summary>
-    /// Uses the current thread's UI culture name, so a culture such as "de-DE" matches no exact
-    /// code and falls back to En.
+    /// Uses the current thread's UI culture language, so "de-DE" gives De; "zh-*" and "pt-*"
+    /// cultures reach ZhHans and PtBr through FromCode's prefix checks.
     /// </summary>
-    public static AppLanguage SystemDefault() => FromCode(System.Threading.Thread.CurrentThread.CurrentUICulture.Name);
+    public static AppLanguage SystemDefault() => FromCode(System.Threading.Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName);
 }
