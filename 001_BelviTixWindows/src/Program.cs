@@ -19,7 +19,9 @@ internal static class Program
         var local = new LocalDataStore(config);
         var cloud = new CloudClient(config, tokens);
         var sync = new SyncService(config, tokens, local);
-        // Blocks on the message loop until the tray context calls ExitThread from the quit item.
-        Application.Run(new TrayApplicationContext(config, tokens, cloud, local, sync));
+        // Blocks on the message loop until the tray context calls ExitThread from the quit item; the
+        // context is then disposed, which removes the tray icon.
+        using var tray = new TrayApplicationContext(config, tokens, cloud, local, sync);
+        Application.Run(tray);
     }
 }

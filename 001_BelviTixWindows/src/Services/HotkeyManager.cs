@@ -42,7 +42,9 @@ internal sealed class HotkeyManager : NativeWindow, IDisposable
         // Unregistering must come before the handle is destroyed, since the registration is keyed
         // by this handle and id.
         _ = UnregisterHotKey(Handle, HotkeyId);
-        DestroyHandle();
+        // Mono's X11 driver can destroy only a control's window; this one goes with the display.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            DestroyHandle();
     }
 
     [DllImport("user32.dll")]
