@@ -8,9 +8,10 @@ namespace BelviTix.Windows.Services;
 public sealed class LocalSpeechSession : IDisposable
 {
     private SpeechRecognitionEngine? _engine;
-    private string _latest = "";
+    private string _recognized = "";
+    private string _hypothesis = "";
     /// <summary>
-    /// The recognizer raises its events on its own thread while Stop reads _latest from the
+    /// The recognizer raises its events on its own thread while Stop reads the text from the
     /// caller's thread.
     /// </summary>
     private readonly object _lock = new();
@@ -27,13 +28,13 @@ public sealed class LocalSpeechSession : IDisposable
             _engine = new SpeechRecognitionEngine();
             _engine.SetInputToDefaultAudioDevice();
             _engine.LoadGrammar(new DictationGrammar());
-            // Hypotheses and final results both overwrite _latest, so Stop returns only the most
-            // recent phrase, not a running transcript.
+            // Each pause ends a phrase: recognized phrases are kept in order and the hypothesis for
+            // the phrase in progress follows them, so Stop returns the whole dictation.
             _engine.SpeechHypothesized += (_, e) =>
             {
                 if (!string.IsNullOrWhiteSpace(e.Result.Text))
                 {
-                    lock (_lock) _latest = e.Result.Text;
+                    lock (_lock) _hypothesis = e.Result.Text;
                     onPartial?.Invoke(e.Result.Text);
                 }
             };
@@ -41,7 +42,11 @@ public sealed class LocalSpeechSession : IDisposable
             {
                 if (!string.IsNullOrWhiteSpace(e.Result.Text))
                 {
-                    lock (_lock) _latest = e.Result.Text;
+                    lock (_lock)
+                    {
+                        _recognized += " " + e.Result.Text;
+                        _hypothesis = "";
+                    }
                     onPartial?.Invoke(e.Result.Text);
                 }
             };
@@ -63,7 +68,7 @@ public sealed class LocalSpeechSession : IDisposable
     public string Stop()
     {
         string text;
-        lock (_lock) text = _latest;
+        lock (_lock) text = _recognized + " " + _hypothesis;
         StopInternal();
         return LocalPolish.Polish(text);
     }
