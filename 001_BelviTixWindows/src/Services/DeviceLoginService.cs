@@ -45,7 +45,11 @@ public sealed class DeviceLoginService
         var startBody = await start.Content.ReadFromJsonAsync<DeviceStartResponse>(cancellationToken: ct)
             ?? throw new InvalidOperationException("Empty device start response");
 
-        Process.Start(new ProcessStartInfo(startBody.VerificationUrl) { UseShellExecute = true });
+        // Mono cannot shell-execute a web address; off Windows it goes to xdg-open, the desktop's
+        // way to open one.
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+            ? new ProcessStartInfo(startBody.VerificationUrl) { UseShellExecute = true }
+            : new ProcessStartInfo("xdg-open", startBody.VerificationUrl));
 
         var deadline = DateTime.UtcNow.AddSeconds(startBody.ExpiresIn);
         // Polling waits at least 1 second even when the server sends 0 or a negative interval.
