@@ -238,7 +238,7 @@ sealed class DictationStream(WebSocket socket)
             _audio.Write(pcm);
             _packets++;
         }
-        // One recognition at a time; a second boundary passed while one runs is caught up later.
+        // One recognition at a time: a second that ends while one runs gets no partial of its own.
         if (_audio.Length / BytesPerSecond > before / BytesPerSecond && _partial.IsCompleted)
         {
             var heard = _audio.ToArray();
