@@ -279,7 +279,23 @@ internal static class Program
         if (Directory.Exists(programs))
             Directory.Delete(programs, recursive: true);
 
-        if (Directory.Exists(installDir))
+        // The registered uninstaller is Uninstall.exe inside the install folder, which cannot be
+        // deleted while it runs; cmd then removes the folder once this process has exited.
+        var self = Process.GetCurrentProcess().MainModule?.FileName;
+        if (self != null && string.Equals(Path.GetDirectoryName(Path.GetFullPath(self)),
+                Path.GetFullPath(installDir), StringComparison.OrdinalIgnoreCase))
+        {
+            var cleanup = new ProcessStartInfo("cmd.exe")
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WorkingDirectory = Path.GetTempPath(),
+            };
+            foreach (var arg in new[] { "/c", "ping", "-n", "3", "localhost", ">nul", "&", "rmdir", "/s", "/q", installDir })
+                cleanup.ArgumentList.Add(arg);
+            Process.Start(cleanup);
+        }
+        else if (Directory.Exists(installDir))
             Directory.Delete(installDir, recursive: true);
 
         // Only the install folder and the Start menu folder are deleted; nothing under %APPDATA%
