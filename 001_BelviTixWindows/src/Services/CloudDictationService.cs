@@ -123,6 +123,8 @@ internal sealed class CloudStreamingSession : IAsyncDisposable
     private CancellationTokenSource? _receiveCts;
     private Task? _receiveTask;
     private readonly object _lock = new();
+    private readonly SemaphoreSlim _sending = new(1, 1);
+    private string? _sessionId;
     private TranscribeResult? _final;
     private Exception? _error;
 
@@ -137,11 +139,11 @@ internal sealed class CloudStreamingSession : IAsyncDisposable
         _ws = new ClientWebSocket();
         await _ws.ConnectAsync(new Uri(wsUrl), ct);
 
-        var sessionId = Guid.NewGuid().ToString();
+        _sessionId = Guid.NewGuid().ToString();
         await SendAsync(new Dictionary<string, object?>
         {
             ["type"] = "start",
-            ["session_id"] = sessionId,
+            ["session_id"] = _sessionId,
             ["language"] = new[] { "ru", "en" },
             ["mode"] = "dictation",
             ["engine"] = "cloud",
@@ -216,7 +218,7 @@ internal sealed class CloudStreamingSession : IAsyncDisposable
                 await SendAsync(new Dictionary<string, object?>
                 {
                     ["type"] = "cancel",
-                    ["session_id"] = Guid.NewGuid().ToString(),
+                    ["session_id"] = _sessionId,
                 }, CancellationToken.None);
             }
             catch { }
@@ -241,7 +243,11 @@ internal sealed class CloudStreamingSession : IAsyncDisposable
                 {
                     result = await _ws.ReceiveAsync(buffer, ct);
                     if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        lock (_lock)
+                            _error = new InvalidOperationException("Stream closed without a result");
                         return;
+                    }
                     ms.Write(buffer, 0, result.Count);
                 } while (!result.EndOfMessage);
 
@@ -268,8 +274,8 @@ internal sealed class CloudStreamingSession : IAsyncDisposable
                 }
                 if (status == "final")
                 {
-                    // A final message without polished_text ends the loop without a result, so
-                    // CommitAsync waits until its timeout and the REST path is used.
+                    // A final message without polished_text ends the loop with an error, so
+                    // CommitAsync fails at once and the REST path is used.
                     if (root.TryGetProperty("body", out var body) && body.TryGetProperty("polished_text", out var polished))
                     {
                         var polishedText = polished.GetString() ?? "";
@@ -278,6 +284,8 @@ internal sealed class CloudStreamingSession : IAsyncDisposable
                             _final = new TranscribeResult(rawText, polishedText);
                         return;
                     }
+                    lock (_lock)
+                        _error = new InvalidOperationException("Final result without text");
                     return;
                 }
                 if (status == "error")
@@ -301,7 +309,16 @@ internal sealed class CloudStreamingSession : IAsyncDisposable
     {
         var text = JsonSerializer.Serialize(payload);
         var bytes = Encoding.UTF8.GetBytes(text);
-        await _ws!.SendAsync(bytes, WebSocketMessageType.Text, endOfMessage: true, ct);
+        // The socket takes one send at a time, and chunks arrive while the previous one is sent.
+        await _sending.WaitAsync(ct);
+        try
+        {
+            await _ws!.SendAsync(bytes, WebSocketMessageType.Text, endOfMessage: true, ct);
+        }
+        finally
+        {
+            _sending.Release();
+        }
     }
 
     public async ValueTask DisposeAsync()
