@@ -10,6 +10,10 @@ internal sealed class StreamingMicrophoneRecorder : IDisposable
 {
     private WaveInEvent? _waveIn;
     private MemoryStream? _buffer;
+    /// <summary>
+    /// The capture thread writes the buffer while StopToWav copies and disposes it on the caller's.
+    /// </summary>
+    private readonly object _lock = new();
     private int _bytePosition;
     private int _packetCount;
     private bool _recording;
@@ -39,7 +43,8 @@ internal sealed class StreamingMicrophoneRecorder : IDisposable
         // Copies the data because NAudio reuses e.Buffer for the next callback.
         var chunk = new byte[e.BytesRecorded];
         Buffer.BlockCopy(e.Buffer, 0, chunk, 0, e.BytesRecorded);
-        _buffer?.Write(chunk, 0, chunk.Length);
+        lock (_lock)
+            _buffer?.Write(chunk, 0, chunk.Length);
         // The offset is the chunk's start byte in the stream; at 32,000 bytes per second a
         // 1,600-byte chunk covers 50 ms.
         PcmChunkAvailable?.Invoke(chunk, _bytePosition);
@@ -59,9 +64,13 @@ internal sealed class StreamingMicrophoneRecorder : IDisposable
         _waveIn = null;
         _recording = false;
 
-        var pcm = _buffer?.ToArray() ?? Array.Empty<byte>();
-        _buffer?.Dispose();
-        _buffer = null;
+        byte[] pcm;
+        lock (_lock)
+        {
+            pcm = _buffer?.ToArray() ?? Array.Empty<byte>();
+            _buffer?.Dispose();
+            _buffer = null;
+        }
         return WavGenerator.PcmToWav(pcm, 16000, 1);
     }
 
