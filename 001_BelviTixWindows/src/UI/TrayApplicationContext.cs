@@ -62,8 +62,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private void OnLanguageChanged()
     {
         // The whole menu is rebuilt instead of relabeled because every item text comes from Loc.T
-        // when it is created.
+        // when it is created. The old one is still raising the click that got here, so it is
+        // disposed once that click is done.
+        var old = _tray.ContextMenuStrip;
         _tray.ContextMenuStrip = BuildMenu();
+        SynchronizationContext.Current?.Post(_ => old?.Dispose(), null);
         UpdateStatus();
     }
 
@@ -281,10 +284,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
         try
         {
             // A silent clip tests sign-in, the network and the endpoint without needing a
-            // microphone; the balloon shows whatever text comes back.
+            // microphone; the balloon shows whatever text comes back, or the ready text for the
+            // empty text that silence gives, since a balloon needs some text.
             var wav = WavGenerator.SilentWav();
             var test = await _cloud.TranscribeRestAsync(wav, DictationContext.BuildJson(_local));
-            _tray.ShowBalloonTip(5000, $"{Loc.T("app.name")} cloud", test, ToolTipIcon.Info);
+            _tray.ShowBalloonTip(5000, $"{Loc.T("app.name")} cloud", string.IsNullOrEmpty(test) ? Loc.T("status.trayReady") : test, ToolTipIcon.Info);
         }
         catch (Exception ex)
         {
