@@ -38,7 +38,7 @@ public sealed class DeviceLoginService
     public async Task LoginViaBrowserAsync(CancellationToken ct = default)
     {
         var baseUrl = _config.Config.ApiBaseUrl.TrimEnd('/');
-        var start = await _http.PostAsJsonAsync(baseUrl + "/auth/device/start", new { platform = "windows" }, ct);
+        using var start = await _http.PostAsJsonAsync(baseUrl + "/auth/device/start", new { platform = "windows" }, ct);
         if (start == null)
             throw new InvalidOperationException("Device start failed");
         start.EnsureSuccessStatusCode();

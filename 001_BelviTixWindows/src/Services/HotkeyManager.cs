@@ -20,10 +20,11 @@ internal sealed class HotkeyManager : NativeWindow, IDisposable
     {
         // The handle must exist before registration because the hotkey is bound to this window.
         CreateHandle(new CreateParams { Caption = "" });
-        // Registration fails if another program already holds the combination; the constructor
-        // then throws.
+        // Registration fails if another program already holds the combination; the window is then
+        // released and the constructor throws.
         if (!RegisterHotKey(Handle, HotkeyId, ModControl | ModShift, VkD))
         {
+            Dispose();
             throw new InvalidOperationException("Could not register Ctrl+Shift+D hotkey");
         }
     }

@@ -19,9 +19,18 @@ public sealed class TokenStore
         Directory.CreateDirectory(dir);
         _path = Path.Combine(dir, "tokens.json");
 
-        // A file holding JSON null leaves an empty bundle, so HasAccessToken is false.
+        // A file holding JSON null, or a truncated or corrupt one, leaves an empty bundle, so
+        // HasAccessToken is false.
         if (File.Exists(_path))
-            _bundle = JsonSerializer.Deserialize<TokenBundle>(File.ReadAllText(_path)) ?? new();
+        {
+            try
+            {
+                _bundle = JsonSerializer.Deserialize<TokenBundle>(File.ReadAllText(_path)) ?? new();
+            }
+            catch (JsonException)
+            {
+            }
+        }
     }
 
     public bool HasAccessToken => !string.IsNullOrEmpty(_bundle.AccessToken);
