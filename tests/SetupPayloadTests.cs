@@ -8,7 +8,7 @@ public class SetupPayloadTests
     [Fact]
     public void SetupEmbedsTheTrayApp()
     {
-        var setup = Assembly.LoadFile(Path.Combine(TempSettings.RepoRoot, "002_BelviTixBootstrap", "bin", TempSettings.Configuration, "net8.0", "BelviTix.Bootstrap.dll"));
+        var setup = Assembly.LoadFile(Path.Combine(TempSettings.RepoRoot, "BelviTix.Bootstrap", "bin", TempSettings.Configuration, "net8.0", "BelviTix.Bootstrap.dll"));
         using var payload = setup.GetManifestResourceStream("BelviTix.AppPayload");
         Assert.NotNull(payload);
 
