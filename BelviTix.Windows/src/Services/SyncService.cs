@@ -27,7 +27,7 @@ public sealed class SyncService
     /// Dictionary then snippets, in sequence; a failure in the dictionary step means snippets are
     /// not synced. Each value is the number of conflicts.
     /// </summary>
-    public async Task<(int dictionaryVersion, int snippetsVersion)> SyncAllAsync(CancellationToken ct = default)
+    public async Task<(int dictionaryConflicts, int snippetConflicts)> SyncAllAsync(CancellationToken ct = default)
     {
         var token = _tokens.AccessToken ?? throw new InvalidOperationException("Sign in first");
         var baseUrl = _config.Config.ApiBaseUrl.TrimEnd('/');

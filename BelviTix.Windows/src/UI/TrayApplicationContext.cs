@@ -251,12 +251,12 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
         try
         {
-            var (syncedEntries, syncedSnippets) = await _sync.SyncAllAsync();
+            var (dictionaryConflicts, snippetConflicts) = await _sync.SyncAllAsync();
             if (showTip)
             {
                 // The two counts returned by SyncAllAsync are added together and shown as
                 // conflicts; zero shows the plain success message.
-                var conflicts = syncedEntries + syncedSnippets;
+                var conflicts = dictionaryConflicts + snippetConflicts;
                 var summary = conflicts > 0
                     ? Loc.T("notify.syncConflicts", conflicts)
                     : Loc.T("notify.syncOk");
