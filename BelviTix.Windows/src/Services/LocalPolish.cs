@@ -19,7 +19,7 @@ public static class LocalPolish
 
         text = Fillers.Replace(text, "");
         // Collapses the gaps left behind by removed fillers into single spaces.
-        text = System.Text.RegularExpressions.Regex.Replace(text, @"\s+", " ");
+        text = Regex.Replace(text, @"\s+", " ");
         if (text.Length > 0 && char.IsLower(text[0]))
             text = char.ToUpper(text[0]) + text[1..];
         return text;

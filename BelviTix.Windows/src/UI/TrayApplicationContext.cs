@@ -99,8 +99,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         foreach (var (lang, _, label) in AppLanguageExtensions.Supported)
         {
             var item = new ToolStripMenuItem(label) { CheckOnClick = false };
-            var captured = lang;
-            item.Click += (_, _) => SetLanguage(captured);
+            item.Click += (_, _) => SetLanguage(lang);
             language.DropDownItems.Add(item);
         }
         menu.Items.Add(language);
