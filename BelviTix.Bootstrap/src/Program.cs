@@ -9,7 +9,7 @@ namespace BelviTix.Bootstrap;
 internal static class Program
 {
     private static readonly string DesktopRuntimeInstallerUrl =
-        "https://builds.dotnet.microsoft.com/dotnet/WindowsDesktop/8.0.17/windowsdesktop-runtime-8.0.17-win-x64.exe";
+        $"https://builds.dotnet.microsoft.com/dotnet/WindowsDesktop/{DesktopRuntimeVersion}/windowsdesktop-runtime-{DesktopRuntimeVersion}-win-x64.exe";
 
     private const string ProductName = "BelviTix";
     private const string DesktopRuntimeVersion = "8.0.17";
@@ -78,13 +78,13 @@ internal static class Program
 
     private static string ReadInstallerVersion()
     {
-        var info = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        var info = Assembly.GetExecutingAssembly()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(info))
             return info.Split('+')[0];
 
-        var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+        var version = Assembly.GetExecutingAssembly().GetName().Version;
         return version?.ToString(3) ?? "1.0.0";
     }
 
@@ -159,7 +159,7 @@ internal static class Program
     private static void ExtractPayload(string installDir)
     {
         Directory.CreateDirectory(installDir);
-        var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+        var assembly = Assembly.GetExecutingAssembly();
         using var payload = assembly.GetManifestResourceStream("BelviTix.AppPayload")
             ?? throw new InvalidOperationException("Embedded app payload missing");
         var zipPath = Path.Combine(Path.GetTempPath(), $"belvitix-app-{Guid.NewGuid():N}.zip");
